@@ -89,3 +89,18 @@ public sealed class RundownDeclaration
         return $"{Id} \"{Name}\" [{Source}] {PackageName} v{PackageVersion} <- {FilePath}";
     }
 }
+
+/// <summary>
+/// Where a declaration was read. A mod's own partial data file (not named GameData_) is Explicit;
+/// the attribution code calls the same source CustomData or ModData.
+/// </summary>
+public enum DeclarationSource
+{
+    Explicit,
+    CustomData = Explicit,
+    ModData = Explicit,
+    /// <summary>A full GameData_ dump inside a package.</summary>
+    PackageFull,
+    /// <summary>A GameData_ dump outside a package or in a backup/export folder; no claim.</summary>
+    ExportCopy,
+}

@@ -627,6 +627,9 @@ namespace CustomLobbyCode.Core
         /// </summary>
         public double RundownIndexCacheSeconds { get; set; } = 60.0;
         public bool LogCopyResult { get; set; } = true;
+
+        /// <summary>The [Menu] section; null until a file has been parsed.</summary>
+        public MenuTextSettings? MenuText { get; set; }
     }
 
     /// <summary>What the last successful parse produced, and where it came from.</summary>
@@ -844,6 +847,8 @@ namespace CustomLobbyCode.Core
                 throw new InvalidDataException("Template is present but the file has errors (" + document.Errors[0] + ")");
             }
 
+            settings.MenuText = MenuTextSettings.Parse(document, notes);
+
             if (document.TryGet("ResolveRundownToken", out var resolve))
             {
                 settings.ResolveRundownToken = ParseBool(resolve, settings.ResolveRundownToken, notes);
@@ -937,6 +942,7 @@ namespace CustomLobbyCode.Core
             sb.Append("RundownIndexCacheSeconds = ").Append(settings.RundownIndexCacheSeconds.ToString(CultureInfo.InvariantCulture)).Append(newLine);
             sb.Append("# Write one line to the BepInEx log per changed copy result.").Append(newLine);
             sb.Append("LogCopyResult = ").Append(settings.LogCopyResult ? "true" : "false").Append(newLine);
+            AppendMenuSection(sb, MenuKeys(), newLine);
             return sb.ToString();
         }
 
@@ -1117,6 +1123,119 @@ namespace CustomLobbyCode.Core
         /// exists, or is moved into place otherwise. The finally block deletes the sibling if a
         /// step failed, while the exception still reaches the caller.
         /// </summary>
+        /// <summary>The comment line that opens the appended original-text comments.</summary>
+        public const string MenuCommentMarker = "# [Menu] 游戏原文（简体中文）:";
+
+        /// <summary>
+        /// Appends the [Menu] keys the file is missing, with the original-text comments, once.
+        /// Lines already in the file are never rewritten; a file that is missing, has errors,
+        /// changes before the write or is in use is left as it is.
+        /// </summary>
+        public ConfigUpgradeResult EnsureMenuSection()
+        {
+            lock (_gate)
+            {
+                var none = Array.Empty<string>();
+                try
+                {
+                    if (!File.Exists(_configPath))
+                    {
+                        return new ConfigUpgradeResult(ConfigUpgradeStatus.Skipped, none, "config file missing");
+                    }
+
+                    var text = File.ReadAllText(_configPath, new UTF8Encoding(false, true));
+                    var document = CfgDocument.Parse(text);
+                    if (document.Errors.Count > 0)
+                    {
+                        return new ConfigUpgradeResult(ConfigUpgradeStatus.Skipped, none, "config has errors (" + document.Errors[0] + ")");
+                    }
+
+                    var missing = new List<string>();
+                    foreach (var key in MenuKeys())
+                    {
+                        if (!document.TryGet(key, out _)) missing.Add(key);
+                    }
+
+                    var commented = text.Contains(MenuCommentMarker, StringComparison.Ordinal);
+                    if (missing.Count == 0 && commented)
+                    {
+                        return new ConfigUpgradeResult(ConfigUpgradeStatus.UpToDate, none, "nothing missing");
+                    }
+
+                    var newLine = document.NewLine;
+                    var sb = new StringBuilder();
+                    if (text.Length > 0 && !text.EndsWith("\n", StringComparison.Ordinal)) sb.Append(newLine);
+                    sb.Append(newLine);
+                    AppendMenuSection(sb, missing, newLine);
+                    var bytes = new UTF8Encoding(false).GetBytes(sb.ToString());
+                    using (var stream = new FileStream(_configPath, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+                    {
+                        var current = new byte[stream.Length];
+                        stream.ReadExactly(current);
+                        if (!string.Equals(new UTF8Encoding(false, true).GetString(current).TrimStart('\uFEFF'), text.TrimStart('\uFEFF'), StringComparison.Ordinal))
+                        {
+                            return new ConfigUpgradeResult(ConfigUpgradeStatus.ExternallyChanged, none, "the file changed while it was read");
+                        }
+
+                        stream.Write(bytes, 0, bytes.Length);
+                    }
+
+                    return missing.Count > 0
+                        ? new ConfigUpgradeResult(ConfigUpgradeStatus.Upgraded, missing, "added " + string.Join(", ", missing))
+                        : new ConfigUpgradeResult(ConfigUpgradeStatus.LanguageCommented, none, "added the original-text comments");
+                }
+                catch (IOException ex) when (ex is not FileNotFoundException and not DirectoryNotFoundException)
+                {
+                    return new ConfigUpgradeResult(ConfigUpgradeStatus.Locked, none, "config in use: " + ex.Message);
+                }
+                catch (Exception ex)
+                {
+                    return new ConfigUpgradeResult(ConfigUpgradeStatus.Failed, none, ex.GetType().Name + ": " + ex.Message);
+                }
+            }
+        }
+
+        /// <summary>EnableMenuText and the .Label and .Hint key of every catalogue slot.</summary>
+        private static List<string> MenuKeys()
+        {
+            var keys = new List<string> { "EnableMenuText" };
+            foreach (var slot in MenuTextCatalog.All)
+            {
+                keys.Add(slot.KeyFor(MenuTextChannel.Label));
+                keys.Add(slot.KeyFor(MenuTextChannel.Hint));
+            }
+            return keys;
+        }
+
+        /// <summary>
+        /// Writes the original-text comments and, under a [Menu] header, the given keys: an empty
+        /// value keeps the game's text, EnableMenuText is true.
+        /// </summary>
+        private static void AppendMenuSection(StringBuilder sb, IReadOnlyList<string> keys, string newLine)
+        {
+            sb.Append(MenuCommentMarker).Append(newLine);
+            sb.Append("#   Key.Label = 文字（%Native% 为游戏原文）; Key.Label.状态 = 原文 => 文字").Append(newLine);
+            foreach (var slot in MenuTextCatalog.All)
+            {
+                sb.Append("# ").Append(slot.Key).Append(": ").Append(slot.Description);
+                if (slot.Native != null) sb.Append("; 原文 ").Append(slot.Native);
+                if (slot.Hold != null) sb.Append("; 长按提示 ").Append(slot.Hold);
+                sb.Append(newLine);
+                foreach (var state in slot.States)
+                {
+                    sb.Append("#   ").Append(slot.StateKey(state, MenuTextChannel.Label)).Append(" = ")
+                        .Append(state.Native).Append(" => （").Append(state.Title).Append('）').Append(newLine);
+                }
+            }
+
+            if (keys.Count == 0) return;
+            sb.Append("[Menu]").Append(newLine);
+            foreach (var key in keys)
+            {
+                sb.Append(key).Append(" =").Append(key == "EnableMenuText" ? " true" : string.Empty).Append(newLine);
+            }
+        }
+
         public static void WriteAtomic(string path, string content)
         {
             var dir = Path.GetDirectoryName(path);

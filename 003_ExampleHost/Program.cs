@@ -46,9 +46,10 @@ while ((line = Console.ReadLine()) != null)
                 break;
             case "players":
                 // players <humans> <bots>
+                var humans = int.Parse(words[1]);
                 SNet.Lobby!.Players.Clear();
-                SNet.Lobby.Players.AddRange(Enumerable.Range(0, int.Parse(words[1]) + int.Parse(words[2]))
-                    .Select(i => new SNet_Player { IsBot = i >= int.Parse(words[1]) }));
+                SNet.Lobby.Players.AddRange(Enumerable.Range(0, humans + int.Parse(words[2]))
+                    .Select(i => new SNet_Player { IsBot = i >= humans }));
                 break;
             case "slots":
                 // slots HB H- -B ...: per slot, whether a human (H) and a bot (B) may take it

@@ -30,9 +30,9 @@ internal sealed class ConfigFileWatcher
         {
             NotifyFilter = NotifyFilters.LastWrite | NotifyFilters.FileName | NotifyFilters.Size,
         };
-        _watcher.Changed += (_, _) => Signal.Arm(NowTicks() + DebounceTicks);
-        _watcher.Created += (_, _) => Signal.Arm(NowTicks() + DebounceTicks);
-        _watcher.Renamed += (_, _) => Signal.Arm(NowTicks() + DebounceTicks);
+        _watcher.Changed += OnFileEvent;
+        _watcher.Created += OnFileEvent;
+        _watcher.Renamed += OnFileEvent;
         _watcher.Error += (_, e) => LastError = e.GetException()?.Message;
         _watcher.EnableRaisingEvents = true;
     }
@@ -47,6 +47,8 @@ internal sealed class ConfigFileWatcher
     public static long NowTicks() => Environment.TickCount64 * TimeSpan.TicksPerMillisecond;
 
     public void Dispose() => _watcher?.Dispose();
+
+    private void OnFileEvent(object sender, FileSystemEventArgs e) => Signal.Arm(NowTicks() + DebounceTicks);
 }
 
 /// <summary>A re-read request that becomes due at a given tick; safe across threads.</summary>

@@ -7,16 +7,7 @@ namespace BepInEx
     {
         public BepInPlugin(string guid, string name, string version)
         {
-            GUID = guid;
-            Name = name;
-            Version = version;
         }
-
-        public string GUID { get; }
-
-        public string Name { get; }
-
-        public string Version { get; }
     }
 
     /// <summary>Folders the loader hands to plug-ins; the host sets them.</summary>
@@ -30,13 +21,9 @@ namespace BepInEx
 
 namespace BepInEx.Logging
 {
-    /// <summary>A named log; each line is handed to LogEvent as (level, text).</summary>
+    /// <summary>A plug-in's log; each line is handed to LogEvent as (level, text).</summary>
     public sealed class ManualLogSource
     {
-        public ManualLogSource(string sourceName) => SourceName = sourceName;
-
-        public string SourceName { get; }
-
         public event Action<string, string>? LogEvent;
 
         public void LogInfo(object data) => LogEvent?.Invoke("Info", data?.ToString() ?? string.Empty);
@@ -49,20 +36,13 @@ namespace BepInEx.Logging
 
 namespace BepInEx.Unity.IL2CPP
 {
-    using System.Reflection;
     using BepInEx.Logging;
     using Il2CppInterop.Runtime.InteropTypes;
 
     /// <summary>Base of a plug-in: its log, Load/Unload, and components on the loader's own object.</summary>
     public abstract class BasePlugin
     {
-        protected BasePlugin()
-        {
-            var name = GetType().GetCustomAttribute<BepInPlugin>()?.Name ?? GetType().Name;
-            Log = new ManualLogSource(name);
-        }
-
-        public ManualLogSource Log { get; }
+        public ManualLogSource Log { get; } = new();
 
         public abstract void Load();
 

@@ -189,17 +189,8 @@ void ClosePage(string name)
 CM_Item Item(string slotKey)
 {
     var slot = MenuTextCatalog.Find(slotKey) ?? throw new ArgumentException($"no slot {slotKey}");
-    object? page = slot.Page switch
-    {
-        "CM_PageRundown_New" => layer.PageRundownNew,
-        "CM_ExpeditionWindow" => layer.PageRundownNew?.m_expeditionWindow,
-        "CM_PageLoadout" => layer.PageLoadout,
-        "CM_PageExpeditionFail" => layer.PageExpeditionFail,
-        "CM_PageExpeditionSuccess" => layer.PageExpeditionSuccess,
-        _ => layer.PageSettings ?? lastSettings,
-    };
-    return page?.GetType().GetField(slot.Member)?.GetValue(page) as CM_Item
-        ?? throw new ArgumentException($"page {slot.Page} is not open");
+    var page = MenuTextLocator.PageFor(layer, slot.Page) ?? (slot.Page == "CM_PageSettings" ? lastSettings : null);
+    return Reflect.Member(page, slot.Member) as CM_Item ?? throw new ArgumentException($"page {slot.Page} is not open");
 }
 
 void SetHint(CM_Item item, string text)

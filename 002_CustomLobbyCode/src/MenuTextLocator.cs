@@ -105,7 +105,7 @@ internal static class MenuTextLocator
         }
     }
 
-    private static object? PageFor(MainMenuGuiLayer layer, string page)
+    internal static object? PageFor(MainMenuGuiLayer layer, string page)
     {
         switch (page)
         {

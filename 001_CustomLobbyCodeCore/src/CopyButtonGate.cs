@@ -6,7 +6,7 @@
  */
 using System;
 
-namespace CustomLobbyCode.Core;
+namespace CustomLobbyCode.Core.Previous;
 
 /// <summary>
 /// Результат одной попытки копирования. <see cref="ShouldWrite"/> истина только когда

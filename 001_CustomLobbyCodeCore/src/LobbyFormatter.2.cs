@@ -10,7 +10,7 @@ using System;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
 
-namespace CustomLobbyCode.Core;
+namespace CustomLobbyCode.Core.Previous;
 
 /// <summary>
 /// Результат подстановки данных лобби в шаблон.

@@ -2,7 +2,7 @@
  * Carries the lobby values read from the game into attribution and formatting, with null meaning
  * not available.
  */
-namespace CustomLobbyCode.Core;
+namespace CustomLobbyCode.Core.Previous;
 
 /// <summary>
 /// Данные лобби, прочитанные из игры; отсутствующее значение остается null.

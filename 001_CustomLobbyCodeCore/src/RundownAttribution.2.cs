@@ -4,7 +4,7 @@
  * the Unknown, Vanilla and Package factories are the only way to build one, and each decides which
  * fields are filled. Display is computed once from the kind and never changes.
  */
-namespace CustomLobbyCode.Core;
+namespace CustomLobbyCode.Core.Previous;
 
 /// <summary>
 /// Источник, которому приписан rundown одного лобби.

@@ -11,7 +11,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 
-namespace CustomLobbyCode.Core;
+namespace CustomLobbyCode.Core.Previous;
 
 /// <summary>
 /// Приписывает фактически загруженный в снимок блок источнику rundown.

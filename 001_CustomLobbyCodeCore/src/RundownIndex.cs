@@ -478,7 +478,7 @@ namespace CustomLobbyCode.Core
             {
                 // Computed before the manifest check, so the scan root's own manifest is still
                 // honoured before the walk stops there.
-                var atRoot = string.Equals(Path.GetFullPath(current), scanRoot, StringComparison.OrdinalIgnoreCase);
+                var atRoot = string.Equals(Path.GetFullPath(current), Path.TrimEndingDirectorySeparator(scanRoot), StringComparison.OrdinalIgnoreCase);
                 var manifest = Path.Combine(current, "manifest.json");
                 if (File.Exists(manifest))
                 {

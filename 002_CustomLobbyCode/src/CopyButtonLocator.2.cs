@@ -11,7 +11,7 @@ using System;
 using CellMenu;
 using CustomLobbyCode.Core;
 
-namespace CustomLobbyCode
+namespace CustomLobbyCode.Previous
 {
     /// <summary>
     /// Decides whether a pressed menu item is the native "Copy Lobby ID" button.

@@ -12,7 +12,7 @@ using BepInEx.Logging;
 using CustomLobbyCode.Core;
 using UnityEngine;
 
-namespace CustomLobbyCode
+namespace CustomLobbyCode.Previous
 {
     /// <summary>One press: settings read, lobby read, rundown attribution, format, clipboard
     /// write. Press-triggered only - no frame loop.</summary>

@@ -12,7 +12,7 @@ using System.Globalization;
 using System.Reflection;
 using CustomLobbyCode.Core;
 
-namespace CustomLobbyCode
+namespace CustomLobbyCode.Previous
 {
     /// <summary>
     /// One observation of the lobby and the active rundown, read from the process at the

@@ -12,7 +12,7 @@ using BepInEx.Unity.IL2CPP;
 using CustomLobbyCode.Core;
 using HarmonyLib;
 
-namespace CustomLobbyCode
+namespace CustomLobbyCode.Previous
 {
     /// <summary>
     /// Copies a formatted lobby description to the system clipboard when the native

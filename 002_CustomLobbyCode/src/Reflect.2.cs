@@ -12,7 +12,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Reflection;
 
-namespace CustomLobbyCode
+namespace CustomLobbyCode.Previous
 {
     /// <summary>
     /// Same-process, read-only access to the game's managed assemblies: assemblies by simple

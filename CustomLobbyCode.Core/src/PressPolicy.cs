@@ -35,12 +35,6 @@ public enum CopyAttemptKind
 
     /// <summary>The clipboard write threw; the press is left to the game.</summary>
     Failed,
-
-    // The names the plug-in's copy paths use for the same decisions.
-    WriteFailed = Failed,
-    AlreadyCurrent = IdenticalClipboard,
-    Replaced = Wrote,
-    Unavailable = NoLobbyId,
 }
 
 /// <summary>

@@ -58,9 +58,9 @@ public static class RundownAttributionPolicy
                     continue;
                 }
 
-                // Because IsClaim passed, a declaration that is not CustomData here is always
+                // Because IsClaim passed, a declaration that is not ModData here is always
                 // PackageFull.
-                if (declaration.Source != DeclarationSource.CustomData)
+                if (declaration.Source != DeclarationSource.ModData)
                 {
                     fullData.Add(declaration);
                 }

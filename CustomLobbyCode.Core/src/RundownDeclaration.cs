@@ -91,14 +91,12 @@ public sealed class RundownDeclaration
 }
 
 /// <summary>
-/// Where a declaration was read. A mod's own partial data file (not named GameData_) is Explicit;
-/// the attribution code calls the same source CustomData or ModData.
+/// Where a declaration was read.
 /// </summary>
 public enum DeclarationSource
 {
-    Explicit,
-    CustomData = Explicit,
-    ModData = Explicit,
+    /// <summary>A mod's own partial data file, not named GameData_.</summary>
+    ModData,
     /// <summary>A full GameData_ dump inside a package.</summary>
     PackageFull,
     /// <summary>A GameData_ dump outside a package or in a backup/export folder; no claim.</summary>

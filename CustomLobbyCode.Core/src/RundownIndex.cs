@@ -253,7 +253,7 @@ namespace CustomLobbyCode.Core
         }
 
         /// <summary>
-        /// A file not named GameData_ is Explicit. A GameData_ file outside any package is
+        /// A file not named GameData_ is ModData. A GameData_ file outside any package is
         /// ExportCopy. Inside a package, it is ExportCopy when any folder on its path is in the
         /// list below, and PackageFull otherwise. For example, Pkg/backups/GameData_Rundown.json
         /// inside a package gives ExportCopy because of "backups".
@@ -262,7 +262,7 @@ namespace CustomLobbyCode.Core
         {
             if (!IsFullDump(file))
             {
-                return DeclarationSource.Explicit;
+                return DeclarationSource.ModData;
             }
 
             if (!insidePackage)

@@ -123,7 +123,7 @@ internal sealed class CopyService
         }
 
         if (!RawLobbyIdCopy.TryNormalize(raw, out string normalized))
-            return new CopyAttempt(CopyAttemptKind.Unavailable, string.Empty);
+            return new CopyAttempt(CopyAttemptKind.NoLobbyId, string.Empty);
 
         string? currentBuffer = null;
 
@@ -135,11 +135,11 @@ internal sealed class CopyService
         {
         }
 
-        // Ordinal comparison. An id already on the clipboard gives AlreadyCurrent; anything else,
-        // including an unreadable clipboard (null), gives Replaced.
+        // Ordinal comparison. An id already on the clipboard gives IdenticalClipboard; anything
+        // else, including an unreadable clipboard (null), gives Wrote.
         CopyAttempt verdict = string.Equals(currentBuffer, normalized, StringComparison.Ordinal)
-            ? new CopyAttempt(CopyAttemptKind.AlreadyCurrent, normalized)
-            : new CopyAttempt(CopyAttemptKind.Replaced, normalized);
+            ? new CopyAttempt(CopyAttemptKind.IdenticalClipboard, normalized)
+            : new CopyAttempt(CopyAttemptKind.Wrote, normalized);
 
         if (verdict.ShouldWrite)
         {

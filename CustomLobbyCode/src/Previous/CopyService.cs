@@ -3,7 +3,7 @@
  * settings through the store and refreshes the rundown index through a time-limited cache whose
  * age limit comes from those settings. It then takes a lobby snapshot, attributes the rundown,
  * formats the template and lets PressPolicy decide whether to write the clipboard. A failed write
- * returns WriteFailed at once, without reaching LogOutcome. The warning flag and the last logged
+ * returns Failed at once, without reaching LogOutcome. The warning flag and the last logged
  * state persist across presses for the lifetime of the service.
  */
 using System;
@@ -80,7 +80,7 @@ namespace CustomLobbyCode.Previous
                     // Returning before LogOutcome leaves _lastState unchanged, so the next logged
                     // outcome is compared with the one before the failure.
                     _log?.LogWarning("Clipboard write failed (" + ex.GetType().Name + "); the game's own copy is left untouched.");
-                    return new CopyAttempt(CopyAttemptKind.WriteFailed, string.Empty);
+                    return new CopyAttempt(CopyAttemptKind.Failed, string.Empty);
                 }
             }
 

@@ -211,16 +211,16 @@ public sealed class MenuTextSettings
         channel = MenuTextChannel.Label;
         // The suffix alone is rejected: ".Label" gives an empty slot key and returns false.
         if (string.IsNullOrEmpty(key)) return false;
-        var k = key.Trim();
-        if (k.EndsWith(MenuTextCatalog.LabelSuffix, StringComparison.OrdinalIgnoreCase))
+        var trimmed = key.Trim();
+        if (trimmed.EndsWith(MenuTextCatalog.LabelSuffix, StringComparison.OrdinalIgnoreCase))
         {
-            slotKey = k.Substring(0, k.Length - MenuTextCatalog.LabelSuffix.Length);
+            slotKey = trimmed.Substring(0, trimmed.Length - MenuTextCatalog.LabelSuffix.Length);
             channel = MenuTextChannel.Label;
             return slotKey.Length > 0;
         }
-        if (k.EndsWith(MenuTextCatalog.HintSuffix, StringComparison.OrdinalIgnoreCase))
+        if (trimmed.EndsWith(MenuTextCatalog.HintSuffix, StringComparison.OrdinalIgnoreCase))
         {
-            slotKey = k.Substring(0, k.Length - MenuTextCatalog.HintSuffix.Length);
+            slotKey = trimmed.Substring(0, trimmed.Length - MenuTextCatalog.HintSuffix.Length);
             channel = MenuTextChannel.Hint;
             return slotKey.Length > 0;
         }

@@ -42,7 +42,7 @@ internal static class CopyButtonLocator
         if (id == 0)
             return false;
 
-        long page = 0;
+        long loadoutButton = 0;
 
         // Each candidate is read in its own try, so one failing page still lets the other be
         // compared; an unreadable button stays 0.
@@ -50,25 +50,25 @@ internal static class CopyButtonLocator
         {
             CM_PageLoadout? loadout = CM_PageLoadout.Current;
             if (loadout != null)
-                page = Pointer(loadout.m_copyLobbyIdButton);
+                loadoutButton = Pointer(loadout.m_copyLobbyIdButton);
         }
         catch (Exception)
         {
         }
 
-        long settings = 0;
+        long settingsButton = 0;
 
         try
         {
             CM_PageSettings? settingsPage = LiveSettingsPage();
             if (settingsPage != null)
-                settings = Pointer(settingsPage.m_copyLobbyIdButton);
+                settingsButton = Pointer(settingsPage.m_copyLobbyIdButton);
         }
         catch (Exception)
         {
         }
 
-        return CopyButtonGate.IsCopyButton(id, page, settings, Clickable(pressed));
+        return CopyButtonGate.IsCopyButton(id, loadoutButton, settingsButton, Clickable(pressed));
     }
 
     /// <summary>

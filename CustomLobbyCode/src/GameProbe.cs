@@ -111,35 +111,35 @@ internal static class GameProbe
                 return;
 
             // A slot count that is missing or not positive leaves MaxPlayerSlots unset.
-            int? magnitude = Reflect.Count(Reflect.Member(manager, "PlayerSlots"));
+            int? slotCount = Reflect.Count(Reflect.Member(manager, "PlayerSlots"));
 
-            if (magnitude is null || magnitude.Value <= 0)
+            if (slotCount is null || slotCount.Value <= 0)
                 return;
 
-            System.Reflection.MethodInfo? permittedIsBot = Reflect.InstanceMethod(
+            System.Reflection.MethodInfo? isBotPermitted = Reflect.InstanceMethod(
                 Reflect.SNetPlayerSlotManager, "IsBotPermittedInSlot", typeof(int));
-            System.Reflection.MethodInfo? permittedIsHuman = Reflect.InstanceMethod(
+            System.Reflection.MethodInfo? isHumanPermitted = Reflect.InstanceMethod(
                 Reflect.SNetPlayerSlotManager, "IsHumanPermittedInSlot", typeof(int));
 
             // Without either permission query, every slot counts.
-            if (permittedIsBot is null && permittedIsHuman is null)
+            if (isBotPermitted is null && isHumanPermitted is null)
             {
-                snapshot.MaxPlayerSlots = magnitude;
+                snapshot.MaxPlayerSlots = slotCount;
                 return;
             }
 
             // Both arrays start false, so a slot whose query is missing or throws counts as not
             // permitted for that kind.
-            bool[] humans = new bool[magnitude.Value];
-            bool[] bots = new bool[magnitude.Value];
+            bool[] humans = new bool[slotCount.Value];
+            bool[] bots = new bool[slotCount.Value];
 
-            for (int i = 0; i < magnitude.Value; i++)
+            for (int i = 0; i < slotCount.Value; i++)
             {
                 try
                 {
                     // A null or non-bool result throws on the cast and is caught, leaving false.
-                    if (permittedIsHuman is not null)
-                        humans[i] = (bool)permittedIsHuman.Invoke(manager, new object[] { i })!;
+                    if (isHumanPermitted is not null)
+                        humans[i] = (bool)isHumanPermitted.Invoke(manager, new object[] { i })!;
                 }
                 catch (Exception)
                 {
@@ -147,8 +147,8 @@ internal static class GameProbe
 
                 try
                 {
-                    if (permittedIsBot is not null)
-                        bots[i] = (bool)permittedIsBot.Invoke(manager, new object[] { i })!;
+                    if (isBotPermitted is not null)
+                        bots[i] = (bool)isBotPermitted.Invoke(manager, new object[] { i })!;
                 }
                 catch (Exception)
                 {
@@ -191,15 +191,15 @@ internal static class GameProbe
         try
         {
             // expeditionIndex is zero-based.
-            System.Reflection.MethodInfo? activeData = Reflect.StaticMethod(
+            System.Reflection.MethodInfo? getActiveExpeditionData = Reflect.StaticMethod(
                 Reflect.RundownManager, "GetActiveExpeditionData");
 
             // A missing method gives a null result without throwing.
-            object? stored = activeData?.Invoke(null, null);
+            object? expeditionData = getActiveExpeditionData?.Invoke(null, null);
 
-            if (stored is not null)
+            if (expeditionData is not null)
             {
-                int? index = Reflect.Int(Reflect.Member(stored, "expeditionIndex"));
+                int? index = Reflect.Int(Reflect.Member(expeditionData, "expeditionIndex"));
 
                 // For example, index 0 becomes expedition 1 and index 3 becomes 4. An unreadable
                 // index leaves ExpeditionNumber unset.

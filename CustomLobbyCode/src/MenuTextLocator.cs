@@ -37,8 +37,8 @@ internal static class MenuTextLocator
         var slots = MenuTextCatalog.All;
         for (var i = 0; i < slots.Count; i++)
         {
-            var s = slots[i];
-            if (!settings.HasRules(s.Key, MenuTextChannel.Label) && !settings.HasRules(s.Key, MenuTextChannel.Hint))
+            var slot = slots[i];
+            if (!settings.HasRules(slot.Key, MenuTextChannel.Label) && !settings.HasRules(slot.Key, MenuTextChannel.Hint))
             {
                 // Slots without any rule never materialise a live button, so a build with
                 // nothing configured has nothing to roll back when disabled.
@@ -49,7 +49,7 @@ internal static class MenuTextLocator
             {
                 // Returns null for unknown page names and for the expedition window while the
                 // rundown page is absent, so those slots are skipped.
-                var page = PageFor(layer, s.Page);
+                var page = PageFor(layer, slot.Page);
                 if (page == null)
                 {
                     continue;
@@ -57,21 +57,21 @@ internal static class MenuTextLocator
 
                 // The member is looked up by the slot's name at run time, so a renamed or retyped
                 // member fails this check and that slot simply drops out.
-                if (Reflect.Member(page, s.Member) is not CM_Item item)
+                if (Reflect.Member(page, slot.Member) is not CM_Item item)
                 {
                     continue;
                 }
 
                 // Zero marks a null, zero-pointer or collected item; such an item is never bound.
-                var p = Pointer(item);
-                if (p == 0)
+                var pointer = Pointer(item);
+                if (pointer == 0)
                 {
                     continue;
                 }
 
                 // The binding is acquired under both slot key and pointer, so the same slot on a
                 // new item object gets a separate binding.
-                live.Add(new LiveButton(s, item, p, bindings.Acquire(s.Key, p)));
+                live.Add(new LiveButton(slot, item, pointer, bindings.Acquire(slot.Key, pointer)));
             }
             catch (Exception)
             {

@@ -209,17 +209,17 @@ internal sealed class MenuTextService
         var failed = 0;
         for (var i = 0; i < live.Count; i++)
         {
-            var l = live[i];
+            var button = live[i];
             // A pointer mismatch means the stored item was collected or its pointer changed, so
             // nothing is written through it.
-            if (MenuTextLocator.Pointer(l.Item) != l.Pointer)
+            if (MenuTextLocator.Pointer(button.Item) != button.Pointer)
             {
                 // The item behind this button changed: forget the binding and force a rescan
                 // instead of writing to an object that is no longer the live one.
-                l.Binding.Reset();
-                if (l.IsLocated)
+                button.Binding.Reset();
+                if (button.IsLocated)
                 {
-                    l.IsLocated = false;
+                    button.IsLocated = false;
                     // Clearing the last scan time hands the next rescan decision back to the scan
                     // policy instead of waiting out the previous scan.
                     _lastScanTicks = 0;
@@ -229,25 +229,25 @@ internal sealed class MenuTextService
 
             try
             {
-                var key = l.Slot.Key;
+                var key = button.Slot.Key;
                 // A superseded entry counts as having no rules, so it can only roll back toward
                 // native text and never compete with the entry that took over its slot.
-                var labelRule = !l.IsSuperseded && settings.HasRules(key, MenuTextChannel.Label);
-                var hintRule = !l.IsSuperseded && settings.HasRules(key, MenuTextChannel.Hint);
+                var labelRule = !button.IsSuperseded && settings.HasRules(key, MenuTextChannel.Label);
+                var hintRule = !button.IsSuperseded && settings.HasRules(key, MenuTextChannel.Hint);
                 // Sync runs when the channel carries our text or a rule applies. An unlocated
                 // button is written only to roll back, when menu text is off or the rule is gone.
                 // Example: enabled, rule present, button unlocated gives false in the second
                 // clause, so nothing is written.
-                if ((l.Binding.Label.IsOverridden || (settings.Enabled && labelRule)) &&
-                    (l.IsLocated || !settings.Enabled || !labelRule))
+                if ((button.Binding.Label.IsOverridden || (settings.Enabled && labelRule)) &&
+                    (button.IsLocated || !settings.Enabled || !labelRule))
                 {
-                    SyncLabel(l, settings);
+                    SyncLabel(button, settings);
                 }
 
-                if ((l.Binding.Hint.IsOverridden || (settings.Enabled && hintRule)) &&
-                    (l.IsLocated || !settings.Enabled || !hintRule))
+                if ((button.Binding.Hint.IsOverridden || (settings.Enabled && hintRule)) &&
+                    (button.IsLocated || !settings.Enabled || !hintRule))
                 {
-                    SyncHint(l, settings);
+                    SyncHint(button, settings);
                 }
             }
             catch (Exception)
@@ -277,17 +277,17 @@ internal sealed class MenuTextService
         // recorded native text.
         live.Binding.Label.Observe(current);
 
-        var pasteOverride = live.Binding.Label.Native == null
+        var labelOverride = live.Binding.Label.Native == null
             ? null
             : settings.OverrideFor(live.Slot.Key, MenuTextChannel.Label, live.Binding.Label.Native);
         // The host reader is consulted only when menu text is enabled, the slot accepts a host
         // token and the override actually uses one; otherwise the plan gets the not-applicable
         // value.
-        var host = settings.Enabled && live.Slot.SupportsHostToken && PasteHostToken.Uses(pasteOverride)
+        var host = settings.Enabled && live.Slot.SupportsHostToken && PasteHostToken.Uses(labelOverride)
             ? _pasteHost.Read(live.Pointer, live.Binding.Label.Native!)
             : PasteHost.NotApplicable;
 
-        var plan = live.Binding.Label.Plan(settings.Enabled, pasteOverride, host);
+        var plan = live.Binding.Label.Plan(settings.Enabled, labelOverride, host);
         if (!plan.Write)
         {
             return;
@@ -381,18 +381,18 @@ internal sealed class MenuTextService
 
         // Two lookups are built from this scan: the bindings found, and the slot keys that now
         // have a live item.
-        var found_ = new HashSet<MenuTextBinding>();
+        var foundBindings = new HashSet<MenuTextBinding>();
         var supersededKeys = new HashSet<string>(StringComparer.Ordinal);
-        foreach (var f in found)
+        foreach (var button in found)
         {
-            found_.Add(f.Binding);
-            supersededKeys.Add(f.Slot.Key);
+            foundBindings.Add(button.Binding);
+            supersededKeys.Add(button.Slot.Key);
         }
 
         foreach (var old in _live)
         {
             // Its binding was located again, so the entry from this scan already tracks it.
-            if (found_.Contains(old.Binding))
+            if (foundBindings.Contains(old.Binding))
             {
                 continue;
             }

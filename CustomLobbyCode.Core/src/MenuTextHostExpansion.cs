@@ -43,7 +43,7 @@ public static class MenuTextHostExpansion
 
         // Uses counts both %Host% and {0}, so either one requires hostText.
         bool usesHost = PasteHostToken.Uses(configured);
-        bool usesNative = configured.IndexOf("%Native%", StringComparison.Ordinal) >= 0;
+        bool usesNative = configured.IndexOf(MenuTextCatalog.NativeToken, StringComparison.Ordinal) >= 0;
         if (!usesHost && !usesNative)
         {
             // A template without tokens is used as written.
@@ -68,20 +68,20 @@ public static class MenuTextHostExpansion
         // is appended and never rescanned, so a host name containing "%Native%" stays literal.
         while (index < configured.Length)
         {
-            if (At(configured, index, "%Native%"))
+            if (At(configured, index, MenuTextCatalog.NativeToken))
             {
                 stringBuilder.Append(nativeText);
-                index += "%Native%".Length;
+                index += MenuTextCatalog.NativeToken.Length;
             }
-            else if (At(configured, index, "%Host%"))
+            else if (At(configured, index, PasteHostToken.Token))
             {
                 stringBuilder.Append(hostText);
-                index += "%Host%".Length;
+                index += PasteHostToken.Token.Length;
             }
-            else if (At(configured, index, "{0}"))
+            else if (At(configured, index, PasteHostToken.Slot))
             {
                 stringBuilder.Append(hostText);
-                index += "{0}".Length;
+                index += PasteHostToken.Slot.Length;
             }
             else
             {

@@ -39,13 +39,13 @@ public static class RawLobbyIdCopy
 
         // NumberStyles.Integer allows a leading sign and surrounding whitespace. For example, "
         // +00042 " becomes "42", while "1,000" and "0" are rejected.
-        if (!ulong.TryParse(lobbyIdText!.Trim(), NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out ulong value)
+        if (!ulong.TryParse(lobbyIdText.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out ulong value)
             || value == 0)
         {
             return false;
         }
 
-        bare = value.ToString(System.Globalization.CultureInfo.InvariantCulture);
+        bare = value.ToString(CultureInfo.InvariantCulture);
         return true;
     }
 }

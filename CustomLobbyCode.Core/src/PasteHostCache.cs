@@ -193,7 +193,7 @@ public sealed class PasteHostCache
         // A sentence without a slot is returned as null and not cached, so the next call asks the
         // source again.
         string? sentence = _source.ReadSentence();
-        if (!string.IsNullOrEmpty(sentence) && sentence.IndexOf("{0}", StringComparison.Ordinal) >= 0)
+        if (!string.IsNullOrEmpty(sentence) && sentence.IndexOf(PasteHostToken.Slot, StringComparison.Ordinal) >= 0)
         {
             // Cache only a real template. A missing sentence stays retryable.
             _sentence = sentence;

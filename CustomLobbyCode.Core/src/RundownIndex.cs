@@ -1117,12 +1117,6 @@ namespace CustomLobbyCode.Core
             return sb.ToString();
         }
 
-        /// <summary>
-        /// Writes the content to a uniquely named sibling file (path + ".tmp-" + 32 hex digits) as
-        /// UTF-8 without BOM. The sibling then replaces the target without a backup when the target
-        /// exists, or is moved into place otherwise. The finally block deletes the sibling if a
-        /// step failed, while the exception still reaches the caller.
-        /// </summary>
         /// <summary>The comment line that opens the appended original-text comments.</summary>
         public const string MenuCommentMarker = "# [Menu] 游戏原文（简体中文）:";
 
@@ -1236,6 +1230,12 @@ namespace CustomLobbyCode.Core
             }
         }
 
+        /// <summary>
+        /// Writes the content to a uniquely named sibling file (path + ".tmp-" + 32 hex digits) as
+        /// UTF-8 without BOM. The sibling then replaces the target without a backup when the target
+        /// exists, or is moved into place otherwise. The finally block deletes the sibling if a
+        /// step failed, while the exception still reaches the caller.
+        /// </summary>
         public static void WriteAtomic(string path, string content)
         {
             var dir = Path.GetDirectoryName(path);

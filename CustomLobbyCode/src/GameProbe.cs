@@ -9,7 +9,9 @@
 namespace CustomLobbyCode;
 
 using System;
+using System.Collections.Generic;
 using System.Globalization;
+using System.Reflection;
 using BepInEx;
 using CustomLobbyCode.Core;
 
@@ -100,7 +102,7 @@ internal static class GameProbe
         {
             // PlayerCount comes from the lobby's player list, with humans counted by
             // LobbySlotMath. It is set even if the slot manager read below fails.
-            System.Collections.Generic.List<bool>? playerIsBot = ReadPlayerBotFlags(Reflect.Member(lobby, "Players"));
+            List<bool>? playerIsBot = ReadPlayerBotFlags(Reflect.Member(lobby, "Players"));
 
             if (playerIsBot is not null)
                 snapshot.PlayerCount = LobbySlotMath.CountHumanPlayers(playerIsBot);
@@ -116,9 +118,9 @@ internal static class GameProbe
             if (slotCount is null || slotCount.Value <= 0)
                 return;
 
-            System.Reflection.MethodInfo? isBotPermitted = Reflect.InstanceMethod(
+            MethodInfo? isBotPermitted = Reflect.InstanceMethod(
                 Reflect.SNetPlayerSlotManager, "IsBotPermittedInSlot", typeof(int));
-            System.Reflection.MethodInfo? isHumanPermitted = Reflect.InstanceMethod(
+            MethodInfo? isHumanPermitted = Reflect.InstanceMethod(
                 Reflect.SNetPlayerSlotManager, "IsHumanPermittedInSlot", typeof(int));
 
             // Without either permission query, every slot counts.
@@ -166,7 +168,7 @@ internal static class GameProbe
     /// One IsBot flag per lobby player entry; an entry whose flag cannot be
     /// read counts as not a bot.
     /// </summary>
-    private static System.Collections.Generic.List<bool>? ReadPlayerBotFlags(object? players)
+    private static List<bool>? ReadPlayerBotFlags(object? players)
     {
         // Null when the list or its count cannot be read, which leaves PlayerCount unset rather
         // than zero.
@@ -175,7 +177,7 @@ internal static class GameProbe
         if (!count.HasValue)
             return null;
 
-        var flags = new System.Collections.Generic.List<bool>(count.Value);
+        var flags = new List<bool>(count.Value);
 
         for (int i = 0; i < count.Value; i++)
         {
@@ -191,7 +193,7 @@ internal static class GameProbe
         try
         {
             // expeditionIndex is zero-based.
-            System.Reflection.MethodInfo? getActiveExpeditionData = Reflect.StaticMethod(
+            MethodInfo? getActiveExpeditionData = Reflect.StaticMethod(
                 Reflect.RundownManager, "GetActiveExpeditionData");
 
             // A missing method gives a null result without throwing.
@@ -296,9 +298,9 @@ internal static class GameProbe
         try
         {
             // get_Item is the accessor behind an int indexer.
-            System.Reflection.MethodInfo? item = list.GetType().GetMethod(
+            MethodInfo? item = list.GetType().GetMethod(
                 "get_Item",
-                System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance,
+                BindingFlags.Public | BindingFlags.Instance,
                 null,
                 new[] { typeof(int) },
                 null);
@@ -317,19 +319,19 @@ internal static class GameProbe
     {
         try
         {
-            System.Type? blockType = Reflect.RundownDataBlock;
+            Type? blockType = Reflect.RundownDataBlock;
 
             if (blockType is null)
                 return;
 
             // Only an explicit false from HasBlock stops the read; a missing method or a non-bool
             // result lets it go on.
-            System.Reflection.MethodInfo? hasBlock = Reflect.StaticMethod(blockType, "HasBlock", typeof(uint));
+            MethodInfo? hasBlock = Reflect.StaticMethod(blockType, "HasBlock", typeof(uint));
 
             if (hasBlock?.Invoke(null, new object[] { id }) is bool present && !present)
                 return;
 
-            System.Reflection.MethodInfo? getName = Reflect.StaticMethod(blockType, "GetBlockName", typeof(uint));
+            MethodInfo? getName = Reflect.StaticMethod(blockType, "GetBlockName", typeof(uint));
 
             // GetBlockName is tried first. The block's own name member fills BlockName only when
             // that left it blank.
@@ -359,9 +361,9 @@ internal static class GameProbe
     /// GetBlock lives on the generic GameDataBlockBase, so the closed type is
     /// built at runtime for the given block type.
     /// </summary>
-    private static object? GetBlock(System.Type? blockType, uint id)
+    private static object? GetBlock(Type? blockType, uint id)
     {
-        System.Type? baseGeneric = Reflect.BlockBase;
+        Type? baseGeneric = Reflect.BlockBase;
 
         if (blockType is null || baseGeneric is null)
             return null;
@@ -371,8 +373,8 @@ internal static class GameProbe
             // For example, RundownDataBlock gives GameDataBlockBase<RundownDataBlock>, whose
             // static GetBlock(uint) is then called. A type that breaks the generic constraints
             // throws here and gives null.
-            System.Type closed = baseGeneric.MakeGenericType(blockType);
-            System.Reflection.MethodInfo? getBlock = Reflect.StaticMethod(closed, "GetBlock", typeof(uint));
+            Type closed = baseGeneric.MakeGenericType(blockType);
+            MethodInfo? getBlock = Reflect.StaticMethod(closed, "GetBlock", typeof(uint));
             return getBlock?.Invoke(null, new object[] { id });
         }
         catch (Exception)

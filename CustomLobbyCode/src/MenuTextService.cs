@@ -51,7 +51,7 @@ internal sealed class MenuTextService
     /// Budget of watcher re-arms after transient read failures; ReloadSettings restores it to 3 on
     /// any non-transient result.
     /// </summary>
-    private int _retriesLeft = 3;
+    private int _retriesLeft = MenuTextRetryPolicy.MaxAttempts;
     private bool _disposed;
 
     public MenuTextService(LobbyCodeSettingsStore store, ManualLogSource? log)
@@ -293,10 +293,10 @@ internal sealed class MenuTextService
             return;
         }
 
-        SetCaption(live, plan.Text!);
+        SetCaption(live, plan.Text);
         // Commit follows the write, so a throwing SetCaption leaves the binding without a record
         // of text that never reached the button.
-        live.Binding.Label.Commit(plan.Text!);
+        live.Binding.Label.Commit(plan.Text);
     }
 
     private void SyncHint(LiveButton live, MenuTextSettings settings)
@@ -328,8 +328,8 @@ internal sealed class MenuTextService
                 return;
             }
 
-            mesh.text = hintPlan.Text!;
-            live.Binding.Hint.Commit(hintPlan.Text!);
+            mesh.text = hintPlan.Text;
+            live.Binding.Hint.Commit(hintPlan.Text);
             return;
         }
 
@@ -355,10 +355,10 @@ internal sealed class MenuTextService
             return;
         }
 
-        info.TooltipText = plan.Text!;
+        info.TooltipText = plan.Text;
         // The edited info is assigned back to the item before the commit is recorded.
         live.Item.TooltipInfo = info;
-        live.Binding.Hint.Commit(plan.Text!);
+        live.Binding.Hint.Commit(plan.Text);
     }
 
     private static void SetCaption(LiveButton live, string text)
@@ -453,7 +453,7 @@ internal sealed class MenuTextService
                     // Re-arms the watcher signal 1,500,000 ticks ahead; after three transient
                     // failures in a row the budget is used up and only the interval re-read
                     // remains.
-                    _watcher?.Signal.Arm(ConfigFileWatcher.NowTicks() + 1_500_000);
+                    _watcher?.Signal.Arm(ConfigFileWatcher.NowTicks() + MenuTextRetryPolicy.RetryDelayTicks);
                 }
                 catch (Exception)
                 {
@@ -463,7 +463,7 @@ internal sealed class MenuTextService
         }
         else
         {
-            _retriesLeft = 3;
+            _retriesLeft = MenuTextRetryPolicy.MaxAttempts;
         }
     }
 
@@ -491,7 +491,7 @@ internal sealed class MenuTextService
             (failed == 0 ? string.Empty : $", unreadable={failed}") +
             $", file watch={(IsWatching ? "on" : "off")}" +
             (WatchError == null ? string.Empty : $" ({WatchError})") +
-            (_retriesLeft == 3
+            (_retriesLeft == MenuTextRetryPolicy.MaxAttempts
                 ? string.Empty
                 : $", retries left={_retriesLeft}"));
     }

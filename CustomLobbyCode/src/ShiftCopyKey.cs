@@ -5,7 +5,6 @@
 namespace CustomLobbyCode;
 
 using System;
-using CustomLobbyCode.Core;
 using UnityEngine;
 
 internal static class ShiftCopyKey

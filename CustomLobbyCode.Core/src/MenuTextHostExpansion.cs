@@ -43,7 +43,7 @@ public static class MenuTextHostExpansion
 
         // Uses counts both %Host% and {0}, so either one requires hostText.
         bool usesHost = PasteHostToken.Uses(configured);
-        bool usesNative = configured.IndexOf(MenuTextCatalog.NativeToken, StringComparison.Ordinal) >= 0;
+        bool usesNative = MenuTextPolicy.UsesNativeToken(configured);
         if (!usesHost && !usesNative)
         {
             // A template without tokens is used as written.
